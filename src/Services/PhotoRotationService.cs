@@ -1,3 +1,4 @@
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace MediaDuplicateFinder.Services;
@@ -12,6 +13,41 @@ public sealed class PhotoRotationService
     public static bool CanRotate(string path)
     {
         return SupportedExtensions.Contains(Path.GetExtension(path));
+    }
+
+    public void Rotate(string path, int degrees)
+    {
+        var encoder = CreateEncoder(Path.GetExtension(path));
+
+        BitmapFrame frame;
+        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+        {
+            // OnLoad читает файл целиком, чтобы он не оставался заблокированным.
+            var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+            frame = decoder.Frames[0];
+        }
+
+        var rotated = new TransformedBitmap(frame, new RotateTransform(degrees));
+        var metadata = (frame.Metadata as BitmapMetadata)?.Clone();
+        if (metadata is not null)
+            TryResetOrientation(metadata);
+        encoder.Frames.Add(BitmapFrame.Create(rotated, null, metadata, frame.ColorContexts));
+
+        var temporaryPath = path + ".rotating";
+        try
+        {
+            using (var output = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                encoder.Save(output);
+            }
+
+            File.Move(temporaryPath, path, overwrite: true);
+        }
+        catch
+        {
+            File.Delete(temporaryPath);
+            throw;
+        }
     }
 
     private static BitmapEncoder CreateEncoder(string extension)

@@ -1,0 +1,6 @@
+namespace MediaDuplicateFinder.Models;
+
+public sealed class AppSettings
+{
+    public bool ConfirmArchiveDeletion { get; set; } = true;
+}

@@ -1,0 +1,6 @@
+namespace MediaDuplicateFinder.Models;
+
+public sealed class DeletionPlan
+{
+    public bool RequiresVisualConfirmation { get; init; }
+}

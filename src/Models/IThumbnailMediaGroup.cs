@@ -1,0 +1,20 @@
+using System.Collections.ObjectModel;
+using System.Windows.Media;
+
+namespace MediaDuplicateFinder.Models;
+
+/// <summary>
+/// Общее для групп, у которых миниатюра первого файла загружается в фоне.
+/// </summary>
+public interface IThumbnailMediaGroup
+{
+    ObservableCollection<MediaFile> Files { get; }
+
+    ImageSource? Thumbnail { get; set; }
+
+    bool ThumbnailLoadAttempted { get; set; }
+
+    bool IsThumbnailLoading { get; set; }
+
+    string ThumbnailKindText { get; }
+}
