@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Windows.Media;
 
 namespace MediaDuplicateFinder.Models;
@@ -8,8 +7,6 @@ namespace MediaDuplicateFinder.Models;
 /// </summary>
 public interface IThumbnailMediaGroup
 {
-    ObservableCollection<MediaFile> Files { get; }
-
     ImageSource? Thumbnail { get; set; }
 
     bool ThumbnailLoadAttempted { get; set; }

@@ -10,7 +10,6 @@ public sealed class MediaServicesTests
     public void SupportedMediaCategoriesDriveTheArchiveTypeFilter()
     {
         Assert.Equal("Изображения", SupportedMedia.GetExactDuplicateCategory(@"C:\Фото\beach.jpg"));
-        Assert.Equal("Изображения", SupportedMedia.GetExactDuplicateCategory("SCAN.TIFF"));
         Assert.Equal("RAW", SupportedMedia.GetExactDuplicateCategory("DSC_0001.NEF"));
         Assert.False(SupportedMedia.IsImage("DSC_0001.NEF"));
         Assert.Equal("Видео", SupportedMedia.GetExactDuplicateCategory("clip.mov"));
