@@ -65,6 +65,7 @@ public sealed class UpdateServiceTests : IClassFixture<UpdateServerFixture>
         Assert.True(result.IsConfigured);
         Assert.False(result.IsUpdateAvailable);
         Assert.Equal("Не удалось проверить обновления. Проверь подключение к интернету.", result.Message);
+        Assert.Contains("URL манифеста должен использовать HTTPS.", File.ReadAllText(AppLogger.CurrentLogPath));
     }
 
     [Fact]
@@ -78,8 +79,7 @@ public sealed class UpdateServiceTests : IClassFixture<UpdateServerFixture>
         Assert.Equal("Доступна версия 99.0.0.", result.Message);
         Assert.Contains("99.0.0", result.ReleaseNotes);
 
-        var reported = new List<double>();
-        var path = await service.DownloadAsync(result, new Progress<double>(reported.Add), CancellationToken.None);
+        var path = await service.DownloadAsync(result, null, CancellationToken.None);
         Assert.Equal(_installerPath, path);
         Assert.Equal(_server.Installer, File.ReadAllBytes(path));
     }
@@ -102,7 +102,8 @@ public sealed class UpdateServiceTests : IClassFixture<UpdateServerFixture>
             Sha256 = new string('0', 64)
         };
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadAsync(tampered, null, CancellationToken.None));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadAsync(tampered, null, CancellationToken.None));
+        Assert.Equal("SHA-256 загруженного установщика не совпадает с манифестом.", error.Message);
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(_installerPath)!));
     }
 }
