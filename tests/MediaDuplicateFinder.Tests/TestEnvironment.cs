@@ -24,7 +24,6 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Path.Combine(Root, "data", "MediaDuplicateFinder"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "data"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try { Directory.Delete(Root, recursive: true); }
