@@ -70,7 +70,7 @@ public sealed class UpdateService
         {
             return Failed("Сервер обновлений не ответил вовремя.");
         }
-        catch (Exception exception)
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             AppLogger.Warning("Не удалось проверить обновления.", exception);
             return Failed("Не удалось проверить обновления. Проверь подключение к интернету.");
@@ -97,7 +97,7 @@ public sealed class UpdateService
 
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MediaDuplicateFinder", "Updates");
         Directory.CreateDirectory(folder);
-        var fileName = $"MediaDuplicateFinder-Setup-{update.LatestVersion.ToString(3)}.exe";
+        var fileName = $"MediaDuplicateFinder-Setup-{update.LatestVersion.ToString(update.LatestVersion.Build < 0 ? 2 : 3)}.exe";
         var destinationPath = Path.Combine(folder, fileName);
         var temporaryPath = destinationPath + ".download";
         try

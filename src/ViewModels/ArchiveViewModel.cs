@@ -431,6 +431,7 @@ public sealed class ArchiveViewModel : INotifyPropertyChanged
         {
             AppLogger.Error("Не удалось удалить файл из архива: " + entry.FullPath, ex);
             MessageBox.Show(ex.Message, "Не удалось удалить файл", MessageBoxButton.OK, MessageBoxImage.Error);
+            _ = UpdatePreviewAsync();
         }
     }
 
@@ -517,6 +518,7 @@ public sealed class ArchiveViewModel : INotifyPropertyChanged
             AppLogger.Error("Не удалось повернуть фотографию: " + entry.FullPath, ex);
             MessageBox.Show(ex.Message, "Не удалось повернуть фотографию", MessageBoxButton.OK, MessageBoxImage.Error);
             SelectedEntry = entry;
+            _ = UpdatePreviewAsync();
         }
     }
 

@@ -82,6 +82,20 @@ public sealed class UpdateServiceTests : IClassFixture<UpdateServerFixture>
         var path = await service.DownloadAsync(result, null, CancellationToken.None);
         Assert.Equal(_installerPath, path);
         Assert.Equal(_server.Installer, File.ReadAllBytes(path));
+
+        // Версию из двух чисел («99.1») Version.TryParse принимает, и установщик для неё тоже загружается.
+        var shortVersion = new UpdateCheckResult
+        {
+            IsConfigured = true,
+            IsUpdateAvailable = true,
+            CurrentVersion = result.CurrentVersion,
+            LatestVersion = Version.Parse("99.1"),
+            DownloadUrl = result.DownloadUrl,
+            Sha256 = result.Sha256
+        };
+        path = await service.DownloadAsync(shortVersion, null, CancellationToken.None);
+        Assert.Equal("MediaDuplicateFinder-Setup-99.1.exe", Path.GetFileName(path));
+        Assert.Equal(_server.Installer, File.ReadAllBytes(path));
     }
 
     [Fact]
