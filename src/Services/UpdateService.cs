@@ -3,12 +3,13 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using MediaDuplicateFinder.Models;
 
 namespace MediaDuplicateFinder.Services;
 
 public sealed class UpdateService
 {
-    private const long MaxInstallerBytes = 268435456L;
+    private const long MaxInstallerBytes = 256L * 1024 * 1024;
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
@@ -16,12 +17,12 @@ public sealed class UpdateService
     public string ConfigPath => Path.Combine(AppContext.BaseDirectory, "Config", "update-channel.json");
     public Version CurrentVersion => System.Reflection.Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
 
-    public async Task<MediaDuplicateFinder.Models.UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
+    public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
     {
         var manifestUrl = LoadManifestUrl();
         if (string.IsNullOrWhiteSpace(manifestUrl))
         {
-            return new MediaDuplicateFinder.Models.UpdateCheckResult
+            return new UpdateCheckResult
             {
                 IsConfigured = false,
                 CurrentVersion = CurrentVersion,
@@ -39,7 +40,7 @@ public sealed class UpdateService
             response.EnsureSuccessStatusCode();
             ValidateRemoteUrl(response.RequestMessage?.RequestUri?.AbsoluteUri ?? safeManifestUrl, "URL манифеста после перенаправления");
             var json = await ReadLimitedUtf8Async(response.Content, 64 * 1024, cancellationToken);
-            var manifest = JsonSerializer.Deserialize<MediaDuplicateFinder.Models.UpdateManifest>(json, JsonOptions)
+            var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, JsonOptions)
                 ?? throw new InvalidDataException("Сервер обновлений вернул пустой манифест.");
             if (!Version.TryParse(manifest.Version, out var latestVersion))
             {
@@ -52,7 +53,7 @@ public sealed class UpdateService
             {
                 throw new InvalidDataException("Манифест обновления не содержит корректный SHA-256 установщика.");
             }
-            return new MediaDuplicateFinder.Models.UpdateCheckResult
+            return new UpdateCheckResult
             {
                 IsConfigured = true,
                 IsUpdateAvailable = available,
@@ -78,7 +79,7 @@ public sealed class UpdateService
     }
 
     public async Task<string> DownloadAsync(
-        MediaDuplicateFinder.Models.UpdateCheckResult update,
+        UpdateCheckResult update,
         IProgress<double>? progress,
         CancellationToken cancellationToken)
     {
@@ -166,7 +167,7 @@ public sealed class UpdateService
         }
     }
 
-    private MediaDuplicateFinder.Models.UpdateCheckResult Failed(string message) => new()
+    private UpdateCheckResult Failed(string message) => new()
     {
         IsConfigured = true,
         CurrentVersion = CurrentVersion,
@@ -224,7 +225,7 @@ public sealed class UpdateService
         try
         {
             if (!File.Exists(ConfigPath)) return string.Empty;
-            var config = JsonSerializer.Deserialize<MediaDuplicateFinder.Models.UpdateChannelConfig>(File.ReadAllText(ConfigPath), JsonOptions);
+            var config = JsonSerializer.Deserialize<UpdateChannelConfig>(File.ReadAllText(ConfigPath), JsonOptions);
             return config?.ManifestUrl?.Trim() ?? string.Empty;
         }
         catch (Exception exception)
