@@ -10,7 +10,7 @@ public partial class App : Application
     {
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+        TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
     }
 
     protected override void OnStartup(StartupEventArgs e)
@@ -28,11 +28,11 @@ public partial class App : Application
         catch (Exception exception)
         {
             AppLogger.Error("Критическая ошибка при запуске.", exception);
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "Media Duplicate Finder не удалось запустить.\n\n" + exception.Message + "\n\nЛог:\n" + AppLogger.CurrentLogPath,
                 "Ошибка запуска",
                 MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Error);
+                MessageBoxImage.Error);
             Shutdown(-1);
         }
     }
@@ -46,11 +46,11 @@ public partial class App : Application
     private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
         AppLogger.Error("Необработанная ошибка UI.", e.Exception);
-        System.Windows.MessageBox.Show(
+        MessageBox.Show(
             "Произошла ошибка:\n\n" + e.Exception.Message + "\n\nПодробности записаны в:\n" + AppLogger.CurrentLogPath,
             "Media Duplicate Finder",
             MessageBoxButton.OK,
-            System.Windows.MessageBoxImage.Error);
+            MessageBoxImage.Error);
         e.Handled = true;
     }
 
@@ -59,7 +59,7 @@ public partial class App : Application
         AppLogger.Error("Необработанная ошибка приложения.", e.ExceptionObject as Exception);
     }
 
-    private static void OnUnobservedTaskException(object? sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
+    private static void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
     {
         AppLogger.Error("Необработанная ошибка фоновой задачи.", e.Exception);
         e.SetObserved();
