@@ -10,8 +10,8 @@ public sealed class MediaCatalogRepository : IDisposable
 
     public MediaCatalogRepository()
     {
-        var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var directory = Path.Combine(roaming, "MediaDuplicateFinder");
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var directory = Path.Combine(localAppData, "MediaDuplicateFinder");
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, "fingerprints.db");
         _connection = new SqliteConnection($"Data Source={path};Mode=ReadWriteCreate;Cache=Shared");
