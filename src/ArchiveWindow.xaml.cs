@@ -96,7 +96,7 @@ namespace MediaDuplicateFinder
                 return;
             }
 
-            var systemSteps = Math.Max(1, Math.Abs(e.Delta) / 120);
+            var systemSteps = Math.Max(1, Math.Abs(e.Delta) / Mouse.MouseWheelDeltaForOneLine);
             var lines = SystemParameters.WheelScrollLines;
             if (lines < 0)
             {
